@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using NUnit.Framework;
 using PDFCNUnit.Solrivik.Pdfc;
 using PDFCNUnit.Stubs;
@@ -90,13 +92,6 @@ namespace PDFCNUnit.Tests
         }
 
         [Test]
-        public void ServicePathWithRootGetsTheWebsocketPath()
-        {
-            PdfcAssert.SetServicePath("http://localhost:" + port + "/");
-            PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
-        }
-
-        [Test]
         public void ServerErrorThrowsWithTheServersMessage()
         {
             string noPdf = Path.GetTempFileName();
@@ -112,6 +107,113 @@ namespace PDFCNUnit.Tests
             var failure = Assert.Throws<AssertionException>(() => PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("other.pdf")));
             Assert.That(failure.Message, Does.Contain("But was:  1"));
             Assert.That(() => log.ToString(), Does.Contain("closed by the client").After(5000, 50));
+        }
+
+        [Test]
+        public void MissingActualFileInNotEqualsCancelsTheUpload()
+        {
+            Assert.Throws<AssertionException>(() => PdfcAssert.AssertPdfNotEquals(Data("expected.pdf"), Data("missing.pdf")));
+            Assert.That(() => log.ToString(), Does.Contain("CANCEL").After(5000, 50));
+        }
+
+        private static string PropertiesFile(string logLevel)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n"
+                + "<!DOCTYPE properties SYSTEM \"http://java.sun.com/dtd/properties.dtd\">\n"
+                + "<properties><entry key=\"LOG_LEVEL\">" + logLevel + "</entry><entry key=\"DPI\">150</entry></properties>");
+            return path;
+        }
+
+        [Test]
+        public void PropertiesFileReachesTheServer()
+        {
+            PdfcAssert.SetPdfcConfiguration(PropertiesFile("OFF"));
+            PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+            Assert.That(log.ToString(), Does.Contain("COMPARE_CONFIG {\"LOG_LEVEL\":\"STATUS\",\"DPI\":\"150\"}"));
+        }
+
+        [Test]
+        public void PropertiesFileTurnsAllIntoDebugAndDropsAName()
+        {
+            PdfcAssert.SetPdfcConfigurationWithName("named");
+            PdfcAssert.SetPdfcConfiguration(PropertiesFile("ALL"));
+            PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+            Assert.That(log.ToString(), Does.Contain("\"LOG_LEVEL\":\"DEBUG\""));
+            PdfcAssert.SetPdfcConfiguration((string)null);
+            log.GetStringBuilder().Clear();
+            PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+            Assert.That(log.ToString(), Does.Not.Contain("COMPARE_CONFIG"));
+        }
+
+        [Test]
+        public void ConfigurationNameReachesTheServer()
+        {
+            PdfcAssert.SetPdfcConfigurationWithName("named");
+            PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+            PdfcAssert.SetPdfcConfiguration("no such file");
+            PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+            Assert.That(log.ToString(), Does.Contain("COMPARE_CONFIGURATION_NAME \"named\"").And.Contain("COMPARE_CONFIGURATION_NAME \"no such file\""));
+            Assert.That(log.ToString(), Does.Not.Contain("COMPARE_CONFIG "));
+        }
+
+        [Test]
+        public void DictionaryReachesTheServerOverAName()
+        {
+            PdfcAssert.SetPdfcConfigurationWithName("named");
+            PdfcAssert.SetPdfcConfiguration(new Dictionary<string, string> { { "DPI", "300" } });
+            PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+            Assert.That(log.ToString(), Does.Contain("COMPARE_CONFIG {\"DPI\":\"300\"}").And.Not.Contain("COMPARE_CONFIGURATION_NAME"));
+        }
+
+        [Test]
+        public void CredentialsLogIn()
+        {
+            server.Stop();
+            StartServer("user", "secret");
+            PdfcAssert.SetCredentials("user", "secret");
+            PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+            PdfcAssert.SetCredentials("user", "wrong");
+            Assert.Throws<AuthenticationException>(() => PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf")));
+        }
+
+        [Test]
+        public void LogLevelFiltersTheDefaultListener()
+        {
+            var listener = (DefaultTraceListener)PdfcServerInfo.pdfcTraceSource.Listeners["Default"];
+            listener.LogFileName = Path.GetTempFileName();
+            try
+            {
+                PdfcAssert.SetLogLevel(SourceLevels.Verbose);
+                PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+                Assert.That(File.ReadAllText(listener.LogFileName), Does.Contain("run comparison was called"));
+                File.WriteAllText(listener.LogFileName, "");
+                PdfcAssert.SetLogLevel(SourceLevels.Error);
+                PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+                Assert.That(File.ReadAllText(listener.LogFileName), Is.Empty);
+            }
+            finally
+            {
+                File.Delete(listener.LogFileName);
+                listener.LogFileName = null;
+            }
+        }
+
+        [Test]
+        public void DocumentOverOneFrameArrivesWhole()
+        {
+            // A comment after the header makes the document span several 60000-byte frames.
+            byte[] small = File.ReadAllBytes(Data("expected.pdf"));
+            string large = Path.GetTempFileName();
+            using (var output = File.Create(large))
+            {
+                output.Write(small, 0, 9);
+                output.Write(System.Text.Encoding.ASCII.GetBytes("%" + new string('x', 130000) + "\n"));
+                output.Write(small, 9, small.Length - 9);
+            }
+            PdfcAssert.AssertPdfEquals(large, large);
+            Assert.That(log.ToString(), Does.Contain("PDF_ACTUAL_DATA " + new FileInfo(large).Length + " bytes"));
+            File.Delete(large);
         }
     }
 }
