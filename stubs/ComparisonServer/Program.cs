@@ -9,7 +9,7 @@ namespace PDFCNUnit.Stubs
         public static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 9900;
-            var server = args.Length > 2 ? new ComparisonServer(port, args[1], args[2], Console.Out) : new ComparisonServer(port, null, null, Console.Out);
+            var server = new ComparisonServer(port, args.Length > 2 ? args[1] : null, args.Length > 2 ? args[2] : null, Console.Out);
             server.Start();
             Console.WriteLine("Listening on http://localhost:" + port + "/websocket");
             Thread.Sleep(Timeout.Infinite);
