@@ -107,7 +107,7 @@ namespace PDFCNUnit.Stubs
                         int newline = Array.IndexOf(message, (byte)'\n');
                         string header = Encoding.ASCII.GetString(message, 0, newline);
                         documents[header] = message[(newline + 1)..];
-                        log.WriteLine(header + " " + (message.Length - newline - 1) + " bytes");
+                        log.WriteLine(header + " " + documents[header].Length + " bytes");
                         continue;
                     }
                     JSONEvent received = JSONEvent.FromJSON(message);

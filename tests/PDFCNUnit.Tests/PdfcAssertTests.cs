@@ -18,7 +18,6 @@ namespace PDFCNUnit.Tests
     {
         private ComparisonServer server;
         private StringWriter log;
-        private int port;
 
         private static string Data(string name)
         {
@@ -29,7 +28,7 @@ namespace PDFCNUnit.Tests
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             log = new StringWriter();
             server = new ComparisonServer(port, user, password, log);
