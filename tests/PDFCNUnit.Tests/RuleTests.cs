@@ -1,6 +1,8 @@
+using System.IO;
 using NUnit.Framework;
 using PDFCNUnit.Solrivik.Pdfc;
 using PDFCNUnit.Solrivik.Pdfc.Data;
+using Solrivik.Pdfc.Viewer.Net;
 
 namespace PDFCNUnit.Tests
 {
@@ -25,6 +27,24 @@ namespace PDFCNUnit.Tests
             JSONEvent received = JSONEvent.FromJSON(JSONEvent.ToJSON(EventCommand.ERROR, "Zürich – Łódź \"ok\""));
             Assert.That(received.GetCommand(), Is.EqualTo(EventCommand.ERROR));
             Assert.That(received.GetPayload<string>(), Is.EqualTo("Zürich – Łódź \"ok\""));
+        }
+
+        [Test]
+        public void WrittenArrayStaysAndPeekKeepsTheKey()
+        {
+            char[] text = "{}".ToCharArray();
+            var stream = new MemoryStream();
+            using (var writer = new EncodedWriter(stream))
+            {
+                writer.Write(text, 0, 2);
+                writer.Write(text, 0, 2);
+            }
+            Assert.That(new string(text), Is.EqualTo("{}"));
+            var reader = new EncodedReader(new MemoryStream(stream.ToArray()));
+            Assert.That(reader.Peek(), Is.EqualTo((int)'{'));
+            char[] read = new char[4];
+            reader.Read(read, 0, 4);
+            Assert.That(new string(read), Is.EqualTo("{}{}"));
         }
 
         [TestCase("notification.unreadcount", EventCommand.NOTIFICATION_UNREADCOUNT)]

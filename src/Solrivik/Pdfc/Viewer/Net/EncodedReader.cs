@@ -37,9 +37,10 @@ namespace Solrivik.Pdfc.Viewer.Net
 
         public override int Peek()
         {
-            // Peek also advances the key. A Peek followed by a Read of the same character
-            // therefore decodes it twice with different keys.
-            return Encode(base.Peek());
+            // Peek decodes with the current key but leaves it, so the Read that follows decodes the
+            // same character alike.
+            int ch = base.Peek();
+            return ch < 0 ? ch : ch ^ xor;
         }
 
 

@@ -51,10 +51,9 @@ namespace Solrivik.Pdfc.Viewer.Net
         {
              for (int i = index; i < index + count; i++)
              {
-                 // Encodes in place, so the caller's array is modified.
-                 buffer[i] = Encode(buffer[i]);
+                 // Each character is written encoded, so the caller's array stays as it is.
+                 base.Write(Encode(buffer[i]));
              }
-             base.Write(buffer, index, count);   
         }
     }
 }
