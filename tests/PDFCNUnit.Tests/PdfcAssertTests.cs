@@ -70,7 +70,10 @@ namespace PDFCNUnit.Tests
         [Test]
         public void FileUrisAreCompared()
         {
-            PdfcAssert.AssertPdfEquals(new Uri(Data("expected.pdf")), new Uri(Data("copy.pdf")));
+            string spaced = Path.Combine(Path.GetTempPath(), "copy with spaces ü.pdf");
+            File.Copy(Data("copy.pdf"), spaced, true);
+            PdfcAssert.AssertPdfEquals(new Uri(Data("expected.pdf")), new Uri(spaced));
+            File.Delete(spaced);
         }
 
         [Test]

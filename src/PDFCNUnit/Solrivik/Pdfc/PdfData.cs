@@ -53,8 +53,7 @@ namespace PDFCNUnit.Solrivik.Pdfc
         internal PdfData(Uri uri)
         {
             this.uri = uri;
-            // Only the URI's path is used, both as the name and later as a local file path to read
-            // from.
+            // The URI's path is the name. The file is read later from its local path.
             this.name = uri.AbsolutePath;
         }
         /// <summary>
@@ -79,7 +78,7 @@ namespace PDFCNUnit.Solrivik.Pdfc
                 return content;
             }
             if(uri != null) {
-                return new StreamReader(uri.AbsolutePath).BaseStream;
+                return new StreamReader(uri.LocalPath).BaseStream;
             }
             throw new IOException("No file content available");
         }
