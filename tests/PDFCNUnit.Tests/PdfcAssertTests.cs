@@ -153,6 +153,7 @@ namespace PDFCNUnit.Tests
         {
             PdfcAssert.SetPdfcConfigurationWithName("named");
             PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
+            PdfcAssert.SetPdfcConfiguration(PropertiesFile("OFF"));
             PdfcAssert.SetPdfcConfiguration("no such file");
             PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf"));
             Assert.That(log.ToString(), Does.Contain("COMPARE_CONFIGURATION_NAME \"named\"").And.Contain("COMPARE_CONFIGURATION_NAME \"no such file\""));

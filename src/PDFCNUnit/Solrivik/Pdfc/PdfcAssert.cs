@@ -66,7 +66,9 @@ namespace PDFCNUnit.Solrivik.Pdfc{
                    configuration = tmp;
                    configurationName = null;
         }  else {
+            // A name replaces any dictionary configuration, as a loaded file replaces a name.
             configurationName = configName;
+            configuration = null;
         }
         }        
         
