@@ -4,9 +4,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Authentication;
+using System.Threading;
+using System.Threading.Tasks;
 using NUnit.Framework;
 using PDFCNUnit.Solrivik.Pdfc;
+using PDFCNUnit.Solrivik.Pdfc.Data;
 using PDFCNUnit.Stubs;
 
 namespace PDFCNUnit.Tests
@@ -24,16 +28,47 @@ namespace PDFCNUnit.Tests
             return Path.Combine(TestContext.CurrentContext.TestDirectory, name);
         }
 
-        private void StartServer(string user, string password)
+        private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        private void StartServer(string user, string password)
+        {
+            int port = FreePort();
             log = new StringWriter();
             server = new ComparisonServer(port, user, password, log);
             server.Start();
             PdfcAssert.SetServicePath("localhost:" + port);
+        }
+
+        /// <summary>
+        /// In place of the stand-in, a server that answers each connection with these events, then closes
+        /// </summary>
+        private static HttpListener Answer(params byte[][] events)
+        {
+            int port = FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:" + port + "/websocket/");
+            listener.Start();
+            PdfcAssert.SetServicePath("localhost:" + port);
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    WebSocket socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+                    foreach (byte[] answer in events)
+                    {
+                        await socket.SendAsync(new ArraySegment<byte>(answer), WebSocketMessageType.Text, true, CancellationToken.None);
+                    }
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Done", CancellationToken.None);
+                }
+            });
+            return listener;
         }
 
         [SetUp]
@@ -101,6 +136,10 @@ namespace PDFCNUnit.Tests
             var error = Assert.Throws<InvalidOperationException>(() => PdfcAssert.AssertPdfEquals(Data("expected.pdf"), noPdf));
             Assert.That(error.Message, Does.StartWith("An error occurred on the server: ").And.Length.GreaterThan(40));
             File.Delete(noPdf);
+            string longMessage = new string('x', 20000);
+            using var listener = Answer(JSONEvent.ToJSON(EventCommand.ERROR, longMessage));
+            error = Assert.Throws<InvalidOperationException>(() => PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf")));
+            Assert.That(error.Message, Does.EndWith(longMessage));
         }
 
         [Test]

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.WebSockets;
 using System.Reflection;
@@ -147,18 +148,20 @@ namespace PDFCNUnit.Solrivik.Pdfc
               MakeHandshake(ref socket);
               byte[] buffer = new byte[10000];
               var segment = new ArraySegment<byte>(buffer);
+              var message = new MemoryStream();
               // Receiving continues until the socket leaves the Open state, for example after QUIT
               // or ERROR closes it. The comparison result is read only afterwards.
               while(socket.State == WebSocketState.Open) {
                   PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "WebSocket is open ");
                   // Each receive blocks the calling thread. Messages larger than 10000 bytes
-                  // arrive in several receives.
+                  // arrive in several receives, which are joined until the end of the message.
                   var result = System.Threading.Tasks.Task.WhenAny(socket.ReceiveAsync(segment, CancellationToken.None)).Result;
                   var received = result.Result;
                   PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "Result : {0} , {1} , {2} , {3} , {4} ", received.ToString(), received.CloseStatus, received.CloseStatusDescription, received.Count, received.EndOfMessage);
-                  if(received.Count > 0) {
-                      var data = new ArraySegment<byte>(segment.Array,0,received.Count);
-                      endpoint.OnMessage(data.Array, ref socket);
+                  message.Write(segment.Array, 0, received.Count);
+                  if(received.EndOfMessage && message.Length > 0) {
+                      endpoint.OnMessage(message.ToArray(), ref socket);
+                      message.SetLength(0);
                   }
               }
               
