@@ -148,6 +148,9 @@ namespace PDFCNUnit.Tests
             var failure = Assert.Throws<AssertionException>(() => PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("other.pdf")));
             Assert.That(failure.Message, Does.Contain("But was:  1"));
             Assert.That(() => log.ToString(), Does.Contain("closed by the client").After(5000, 50));
+            using var listener = Answer(JSONEvent.ToJSON(EventCommand.QUIT, null));
+            Assert.Throws<AssertionException>(() => PdfcAssert.AssertPdfEquals(Data("expected.pdf"), Data("copy.pdf")));
+            Assert.Throws<AssertionException>(() => PdfcAssert.AssertPdfNotEquals(Data("expected.pdf"), Data("other.pdf")));
         }
 
         [Test]

@@ -150,7 +150,7 @@ namespace PDFCNUnit.Solrivik.Pdfc{
                     int result = client.RunComparison();
                     Exception exc = client.error;
                     // A negative result with a recorded error becomes a test failure carrying the
-                    // server's message, not a count comparison.
+                    // error's message, not a count comparison.
                     if( result < 0 && exc != null) {
                        throw new AssertionException(exc.Message);
                     }

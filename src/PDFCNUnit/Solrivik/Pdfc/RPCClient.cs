@@ -76,6 +76,9 @@ namespace PDFCNUnit.Solrivik.Pdfc
         {
             PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "run comparison was called");
             connect();
+            if (endpoint.differencesCount < 0) {
+                error = new InvalidOperationException("The server closed the connection without a result.");
+            }
             return endpoint.differencesCount;
         }
         

@@ -31,9 +31,9 @@ namespace PDFCNUnit.Solrivik.Pdfc
         ComparatorProperties properties = new ComparatorProperties();
         
         /// <summary>
-        /// Number of differences between expected and actual
+        /// Number of differences between expected and actual, -1 until the server sends it
         /// </summary>
-        internal int differencesCount;
+        internal int differencesCount = -1;
         /// <summary>
         /// Optional configuration setup as key/value properties
         /// </summary>
