@@ -116,9 +116,12 @@ namespace PDFCNUnit.Solrivik.Pdfc
               var socket = new ClientWebSocket();
               var credentials = serverInfo.GetCredentials();
               CookieContainer cookieContainer;
-              if(!cookieContainers.TryGetValue(credentials, out cookieContainer)) {
-                  cookieContainer = new CookieContainer();    
-                  cookieContainers[credentials] = cookieContainer;
+              // Comparisons may run on parallel test threads and share this dictionary.
+              lock(cookieContainers) {
+                  if(!cookieContainers.TryGetValue(credentials, out cookieContainer)) {
+                      cookieContainer = new CookieContainer();    
+                      cookieContainers[credentials] = cookieContainer;
+                  }
               }
               socket.Options.Cookies = cookieContainer;
               // Basic auth is sent both as an explicit header and through Credentials, so the

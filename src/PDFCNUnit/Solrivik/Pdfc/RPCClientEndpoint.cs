@@ -125,7 +125,7 @@ namespace PDFCNUnit.Solrivik.Pdfc
                         case EventCommand.NOTIFICATION_UNREADCOUNT:
                             break;
                         default:
-                            PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Warning, 1, "Received unexpected text data for event '" + this.currentCommand.ToString() + "'. This text data will be ignored.");
+                            PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Warning, 1, "Received unexpected text data for event '" + receivedCommand.ToString() + "'. This text data will be ignored.");
                             break;
                     }
                 }

@@ -35,9 +35,9 @@ namespace PDFCNUnit.Solrivik.Pdfc.Data
         public JSONEvent(EventCommand command, object payload)
         {
             this.command = command;
-            // The wire name is the enum member name, not its Description. GetCommand matches
-            // either form.
-            this.eventName = Enum.GetName(typeof(EventCommand),command);
+            // The wire name is the member's Description where it has one, else its name, as
+            // GetCommand reads it.
+            this.eventName = EventCommandUtils.StringValueOf(command);
             this.data = payload;
         }
         
