@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Reflection;
 
 /**
- * Utitily for enums 
+ * Utility for enums 
  */
 public class EventCommandUtils
 {

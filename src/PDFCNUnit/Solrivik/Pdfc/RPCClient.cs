@@ -132,18 +132,18 @@ namespace PDFCNUnit.Solrivik.Pdfc
               socket.Options.SetRequestHeader ("User-Agent", "PDFCNUNit/" + Assembly.GetExecutingAssembly().GetName().Version.ToString() + " (Windows)");
               socket.Options.Credentials = new NetworkCredential(serverInfo.user, serverInfo.password);
               var connectPath = serverInfo.GetServicePath();
-              var isseparator = connectPath.IndexOf(':');
+              var separatorIndex = connectPath.IndexOf(':');
               String prefix = "ws";
-              if(isseparator > -1) {
-              String scheme = connectPath.Substring(0,isseparator);
+              if(separatorIndex > -1) {
+              String scheme = connectPath.Substring(0,separatorIndex);
               if (scheme.EndsWith("s")) {
                   prefix = prefix + "s";  
               }
-              prefix = prefix + connectPath.Substring(isseparator);
+              prefix = prefix + connectPath.Substring(separatorIndex);
               connectPath = prefix;
               }
-              Uri webscoketaddress = new Uri(connectPath);
-              EstablishConnection(ref socket, webscoketaddress);
+              Uri websocketAddress = new Uri(connectPath);
+              EstablishConnection(ref socket, websocketAddress);
                 
               // The documents must be set on the endpoint before the handshake, because the
               // handshake uploads them.

@@ -122,7 +122,7 @@ namespace PDFCNUnit.Solrivik.Pdfc.Data
             var writer = new EncodedWriter(ms);
             
             JsonSerializer serializer = new JsonSerializer();
-            string seredata = "";
+            string serializedData = "";
             using (JsonTextWriter jsonwriter = new JsonTextWriter(writer))
             {
                     serializer.Serialize(jsonwriter, toserialize);
@@ -132,11 +132,11 @@ namespace PDFCNUnit.Solrivik.Pdfc.Data
                     ms.Position = 0;
                     using(var tmpreader = new StreamReader(ms, Encoding.UTF8))
                     {
-                        seredata = tmpreader.ReadToEnd();
+                        serializedData = tmpreader.ReadToEnd();
                     }
             }
 
-            return Encoding.UTF8.GetBytes(seredata);
+            return Encoding.UTF8.GetBytes(serializedData);
         }
 
     }

@@ -20,7 +20,7 @@ namespace Solrivik.Pdfc.Viewer.Net
         {
         }
 
-        private int Encode(int ch)
+        private int Decode(int ch)
         {
             // Negative values are the end-of-stream markers. They pass through unchanged and do
             // not advance the key.
@@ -46,7 +46,7 @@ namespace Solrivik.Pdfc.Viewer.Net
 
         public override int Read()
         {
-            return Encode(base.Read());
+            return Decode(base.Read());
         }
 
         public override int Read(char[] buffer, int index, int count)
@@ -55,7 +55,7 @@ namespace Solrivik.Pdfc.Viewer.Net
            count = base.Read(buffer, index, count);
             for (int i = index; i < index + count; i++)
             {
-                buffer[i] = (char)Encode(buffer[i]);
+                buffer[i] = (char)Decode(buffer[i]);
             }
             return count;
         }
