@@ -65,7 +65,7 @@ namespace PDFCNUnit.Solrivik.Pdfc
             PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "cancel was called");
             // The cancel request needs the endpoint's socket, which is set only after a message
             // has been handled.
-            endpoint.SendRequest(JSONEvent.ToJSON(Data.EventCommand.CANCEL, null));
+            endpoint.SendRequest(JSONEvent.ToJSON(EventCommand.CANCEL, null));
         }
         /// <summary>
         /// Run the comparison of expected against actual
@@ -161,8 +161,7 @@ namespace PDFCNUnit.Solrivik.Pdfc
                   PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "WebSocket is open ");
                   // Each receive blocks the calling thread. Messages larger than 10000 bytes
                   // arrive in several receives, which are joined until the end of the message.
-                  var result = System.Threading.Tasks.Task.WhenAny(socket.ReceiveAsync(segment, CancellationToken.None)).Result;
-                  var received = result.Result;
+                  var received = socket.ReceiveAsync(segment, CancellationToken.None).Result;
                   PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "Result : {0} , {1} , {2} , {3} , {4} ", received.ToString(), received.CloseStatus, received.CloseStatusDescription, received.Count, received.EndOfMessage);
                   message.Write(segment.Array, 0, received.Count);
                   if(received.EndOfMessage && message.Length > 0) {
@@ -176,7 +175,7 @@ namespace PDFCNUnit.Solrivik.Pdfc
         private void MakeHandshake(ref ClientWebSocket socket)
         {
             PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "Make handshake was called");
-            byte[] data = JSONEvent.ToJSON((Data.EventCommand.HANDSHAKE), null);
+            byte[] data = JSONEvent.ToJSON(EventCommand.HANDSHAKE, null);
             endpoint.OnMessage(data, ref socket);
         }
         

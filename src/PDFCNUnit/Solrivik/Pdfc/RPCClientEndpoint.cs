@@ -20,7 +20,7 @@ namespace PDFCNUnit.Solrivik.Pdfc
         /// <summary>
         /// current incoming event/command (fixed order of events)
         /// </summary>
-        Data.EventCommand currentCommand;
+        EventCommand currentCommand;
         /// <summary>
         /// In case of chunks of text data the JSON class of the incoming text.
         /// </summary>
@@ -68,7 +68,7 @@ namespace PDFCNUnit.Solrivik.Pdfc
             PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "Received event data " + getEventNameOnly);
             // NOT_SET means the next message is a text command. After IMAGE or CHUNK, exactly one
             // following message is treated as binary, and the state is then reset.
-            if (currentCommand == Data.EventCommand.NOT_SET)
+            if (currentCommand == EventCommand.NOT_SET)
             {
                 try
                 {

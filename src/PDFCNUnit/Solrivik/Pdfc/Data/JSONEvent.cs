@@ -83,7 +83,7 @@ namespace PDFCNUnit.Solrivik.Pdfc.Data
             // UNKNOWN instead of throwing.
             if (command == EventCommand.NOT_SET) {
                 try {
-                  command = (Data.EventCommand) EventCommandUtils.EnumValueOf(typeof(Data.EventCommand), eventName);
+                  command = (EventCommand) EventCommandUtils.EnumValueOf(typeof(EventCommand), eventName);
                 } catch (Exception) {
        				command = EventCommand.UNKNOWN;
                 }
@@ -94,7 +94,7 @@ namespace PDFCNUnit.Solrivik.Pdfc.Data
         internal T GetPayload<T>()
         {
          
-            PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "GetPayload type "+(data.GetType()?.ToString()));
+            PdfcServerInfo.pdfcTraceSource.TraceEvent(TraceEventType.Verbose, 1, "GetPayload type "+data.GetType());
               Type type = typeof(T);
          // Json.NET deserialises integers into an object field as Int64. Without this narrowing,
          // the direct cast to int would throw InvalidCastException.
